@@ -45,6 +45,11 @@ public class SqlDatabase : Database {
         return dsn;
     }
 
+    public override TimeSpan GetTimeSpan( IDataReader reader, int index ) {
+        // A SQL Server time column comes back from SqlClient as a TimeSpan.
+        return ( ( SqlDataReader ) reader ).GetTimeSpan( index );
+    }
+
     public override DateTime GetCurrentDateTime() {
         return ( DateTime ) ExecSQLScalar( "select GETDATE() as [CurrentDateTime]" );
     }
