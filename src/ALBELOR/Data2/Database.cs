@@ -268,9 +268,12 @@ namespace ALBELOR.Data2
 		}
 
 		public int ExecAndReleaseCommand( IDbCommand cmd ) {
-			var res = ExecCommand(cmd);
-			ReleaseCommand(cmd);
-			return res;
+			// Released even when the statement fails, as ExecSQLScalar does.
+			try {
+				return ExecCommand(cmd);
+			} finally {
+				ReleaseCommand(cmd);
+			}
 		}
 
 		public object ExecSQLScalar( string sql, IDbTransaction trans )
