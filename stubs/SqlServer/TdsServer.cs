@@ -50,7 +50,8 @@ public class TdsServer : IDisposable
             }
             lock (_Clients)
                 _Clients.Add(client);
-            _ = Task.Run(() => new TdsSession(this, client).Run());
+            // A session blocks its own thread for as long as the client keeps the connection.
+            new Thread(new TdsSession(this, client).Run) { IsBackground = true }.Start();
         }
     }
 

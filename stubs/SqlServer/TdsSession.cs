@@ -152,15 +152,17 @@ class TdsSession
 
     void Send(byte[] data)
     {
+        var packets = new MemoryStream();
         int pos = 0;
         byte packet = 1;
         do
         {
             int n = Math.Min(_PacketSize - 8, data.Length - pos);
             pos += n;
-            _Stream.Write(new byte[] { 4, (byte)(pos == data.Length ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 51, packet++, 0 });
-            _Stream.Write(data, pos - n, n);
+            packets.Write(new byte[] { 4, (byte)(pos == data.Length ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 51, packet++, 0 });
+            packets.Write(data, pos - n, n);
         } while (pos < data.Length);
+        _Stream.Write(packets.ToArray());
     }
 
     static void Prelogin(TdsWriter w)
