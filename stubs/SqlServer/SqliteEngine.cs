@@ -119,6 +119,7 @@ static class SqliteEngine
                         long l => raw.sqlite3_bind_int64(stmt, i, l),
                         double d => raw.sqlite3_bind_double(stmt, i, d),
                         decimal m => raw.sqlite3_bind_double(stmt, i, (double)m),
+                        byte[] b => raw.sqlite3_bind_blob(stmt, i, b),
                         _ => raw.sqlite3_bind_text(stmt, i, value.ToString()),
                     });
                 }

@@ -229,19 +229,24 @@ class TdsSession
         switch (type)
         {
             case NVarChar:
+            case VarBinary:
                 int max = r.ReadUInt16();
-                r.ReadBytes(5);
+                r.ReadBytes(type == NVarChar ? 5 : 0);
+                byte[] data = null;
                 if (max != 0xFFFF)
                 {
                     int length = r.ReadUInt16();
-                    return length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
+                    data = length == 0xFFFF ? null : r.ReadBytes(length);
                 }
-                if (r.ReadUInt64() == ulong.MaxValue)
-                    return null;
-                var text = new MemoryStream();
-                for (int chunk; (chunk = r.ReadInt32()) > 0;)
-                    text.Write(r.ReadBytes(chunk));
-                return Encoding.Unicode.GetString(text.ToArray());
+                else if (r.ReadUInt64() != ulong.MaxValue)
+                {
+                    // (max) values come in PLP chunks
+                    var chunks = new MemoryStream();
+                    for (int chunk; (chunk = r.ReadInt32()) > 0;)
+                        chunks.Write(r.ReadBytes(chunk));
+                    data = chunks.ToArray();
+                }
+                return type == VarBinary || data == null ? data : Encoding.Unicode.GetString(data);
             case NText:
                 r.ReadInt32();
                 r.ReadBytes(5);

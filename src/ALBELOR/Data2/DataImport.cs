@@ -412,7 +412,7 @@ public void ImportDatabase( Database db, Func<Type, bool> filter = null )
 if ( filter( typeof( __classname__ ) ) )
 {
     Trace.WriteLine(""import __tablename__"");
-    using ( DataImport import = new ALBELOR.Data.DataImport( db, DataImport.Modes.Table, ""__tablename__"" ) )
+    using ( DataImport import = new ALBELOR.Data2.DataImport( db, DataImport.Modes.Table, ""__tablename__"" ) )
         while ( import.Read() )
             new __classname__( this, import );
 }
@@ -422,7 +422,7 @@ if ( filter( typeof( __classname__ ) ) )
 if ( filter( typeof( __classname__ ) ) )
 {
     Trace.WriteLine(""import __tablename__"");
-    __classname__ = ALBELOR.Data.DataImport.ImportList( db, ""__tablename__"", imp => new __classname__(imp) ).ToArray();
+    __classname__ = ALBELOR.Data2.DataImport.ImportList( db, ""__tablename__"", imp => new __classname__(imp) ).ToArray();
 }
 #endregion
 ";
@@ -449,7 +449,7 @@ if ( filter( typeof( __classname__ ) ) )
     using System;
     using System.Diagnostics;
     using System.Linq;
-    using ALBELOR.Data;
+    using ALBELOR.Data2;
 " );
         if ( persistable )
         {

@@ -90,6 +90,7 @@ public class DataSourceName
         {
             BuildProperties();
             _Properties[ name.ToLower() ] = value;
+            _DSN = null;
         }
     }
 
