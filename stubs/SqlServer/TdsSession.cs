@@ -108,9 +108,11 @@ class TdsSession
                         {
                             case 18: Prelogin(w); break;
                             case 16: Login(message, w); break;
+                            // SQL batch: the text follows the ALL_HEADERS block, whose length comes first
                             case 1: Execute(Encoding.Unicode.GetString(message[BitConverter.ToInt32(message)..]), null, Done, Done, w); break;
                             case 3: Rpc(message, w); break;
                             case 14: Transaction(message, w); break;
+                            // attention: results are always sent whole, so only the acknowledgement is left
                             case 6: w.Done(Done, DoneAttention, 0, 0); break;
                             default: throw new NotSupportedException($"TDS packet type {type}");
                         }
@@ -279,6 +281,9 @@ class TdsSession
         };
     }
 
+    /// <summary>
+    /// Transaction manager request: 5 begins, 7 commits, 8 rolls back, on the session's SQLite connection.
+    /// </summary>
     void Transaction(byte[] m, TdsWriter w)
     {
         int request = BitConverter.ToUInt16(m, BitConverter.ToInt32(m));
