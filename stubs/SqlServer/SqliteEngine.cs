@@ -92,7 +92,7 @@ static class SqliteEngine
     /// Translates and runs every statement of sql, binding parameters by name (@p0, ...); throws
     /// SQLite's message on the first error.
     /// </summary>
-    public static void Run(SqliteConnection connection, string sql, IDictionary<string, object> parameters, Action<StatementResult> onResult)
+    public static void Run(SqliteConnection connection, string sql, IDictionary<string, object> parameters = null, Action<StatementResult> onResult = null)
     {
         var db = connection.Handle;
         string rest = Translate(sql);
@@ -134,7 +134,7 @@ static class SqliteEngine
                     Check(db, rc);
                 if (columns == 0 && Regex.IsMatch(raw.sqlite3_sql(stmt).utf8_to_string(), @"^\s*(insert|update|delete)\b", Options))
                     result.Changed = raw.sqlite3_changes(db);
-                onResult(result);
+                onResult?.Invoke(result);
             }
         }
     }

@@ -64,12 +64,12 @@ public class TdsServer : IDisposable
             var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path }.ToString());
             connection.Open();
             raw.sqlite3_busy_timeout(connection.Handle, 30000);
-            SqliteEngine.Run(connection, "PRAGMA journal_mode=WAL", null, _ => { });
+            SqliteEngine.Run(connection, "PRAGMA journal_mode=WAL");
             connection.CreateFunction("like", (string pattern, string value) =>
                     pattern == null || value == null ? (bool?)null : SqliteEngine.Like(pattern, value));
             if (created)
                 foreach (var file in _SqlFiles)
-                    SqliteEngine.Run(connection, File.ReadAllText(file), null, _ => { });
+                    SqliteEngine.Run(connection, File.ReadAllText(file));
             return connection;
         }
     }

@@ -290,12 +290,12 @@ class TdsSession
         var descriptor = BitConverter.GetBytes(_Transaction);
         if (request == 5)
         {
-            SqliteEngine.Run(_Db, "BEGIN IMMEDIATE", null, _ => { });
+            SqliteEngine.Run(_Db, "BEGIN IMMEDIATE");
             w.EnvChange(8, BitConverter.GetBytes(++_Transaction), new byte[0]);
         }
         else
         {
-            SqliteEngine.Run(_Db, request == 7 ? "COMMIT" : "ROLLBACK", null, _ => { });
+            SqliteEngine.Run(_Db, request == 7 ? "COMMIT" : "ROLLBACK");
             w.EnvChange((byte)(request == 7 ? 9 : 10), new byte[0], descriptor);
         }
         w.Done(Done, 0, 0, 0);
