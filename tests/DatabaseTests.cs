@@ -182,20 +182,23 @@ public class DatabaseTests : IClassFixture<StandIn>
         Assert.DoesNotContain("skip", code);
         Assert.DoesNotContain("patients", code);
         foreach (var line in new[] { "public partial record item{", "public Int32 ID_ { get; set; }", "public String @class { get; set; }",
-                "public Decimal price { get; set; }", "public DateTime added { get; set; }", "ID_ = import.GetInt32(0);", "@class = import.GetString(1);",
-                "price = import.GetDecimal(2);", "added = import.GetDateTime(3);", "public const string SQLSelect=\"SELECT [ID], [class], [price], [added] FROM [item]\";",
+                "public Decimal price { get; set; }", "public DateTime added { get; set; }", "ID_ = import.GetInt32(import.Reader.GetOrdinal(\"ID\"));",
+                "@class = import.GetString(import.Reader.GetOrdinal(\"class\"));", "added = import.GetDateTime(import.Reader.GetOrdinal(\"added\"));",
+                "public const string SQLSelect=\"SELECT [ID], [class], [price], [added] FROM [item]\";",
                 "public item[] item;", "item = ALBELOR.Data2.DataImport.ImportList( db, \"item\", imp => new item(imp) ).ToArray();",
-                "public partial record itemview{", "price = import.GetDecimal(1);", "public itemview[] itemview;" })
+                "public partial record itemview{", "price = import.GetDecimal(import.Reader.GetOrdinal(\"price\"));", "public itemview[] itemview;" })
             Assert.Contains(line, code);
 
         var persistable = DataImport.GenerateImportClassCode("Generated", db, filter, DataImport.GenerateMode.Tables | DataImport.GenerateMode.Persistable);
         foreach (var line in new[] { "[Persistable]", "public partial class Workspace : ALBELOR.Persist.Workspace",
-                "using ( DataImport import = new ALBELOR.Data2.DataImport( db, DataImport.Modes.Table, \"item\" ) )", "new item( this, import );" })
+                "using ( DataImport import = new ALBELOR.Data2.DataImport( db, DataImport.Modes.Table, \"item\" ) )", "new item( this, import );",
+                "public item( Workspace ws ) {}", "public item( Workspace ws, DataImport import ) : this( ws )" })
             Assert.Contains(line, persistable);
         Assert.DoesNotContain("itemview", persistable);
 
         using (var import = new DataImport(db, DataImport.Modes.SQLStructure, "select price from item"))
             Assert.Contains("SQLSelect=\"select price from item\";", import.GenerateClass("select price from item", "Prices", false, DataImport.Modes.SQLStructure));
+        Assert.Contains("SQLSelect=\"select price from item\";", DataImport.GenerateImportClassCode("Generated", db, null, 0, new[] { "select price from item" }));
         Assert.Throws<Exception>(() => DataImport.GenerateImportClassCode("Generated", db, filter, DataImport.GenerateMode.Tables, new[] { "select 1" }));
     }
 

@@ -84,6 +84,16 @@ public class PacsConnectorTests : IClassFixture<StandIn>
         Assert.Equal(new[] { 3, 3, 2, 1 }, study.Series.OrderBy(s => s.Series.SeriesUID).Select(s => s.Instances.Count));
         Assert.All(study.Series, s => Assert.All(s.Instances, i => Assert.Equal(s.Series.SeriesUID, i.SeriesUID)));
 
+        // An instance without SeriesUID and a study without PatID are left out of the tree.
+        using (var db = new SqlDatabase(_StandIn.Dsn(nameof(StudyDataAndTreeOfAnAccessionNumber))))
+        {
+            Insert(db, "instances", ("PatID", "4711"), ("StudyUID", "1.2.276.1.1"), ("SOPInstanceUID", "1.2.276.1.1.9.1"));
+            Insert(db, "studies", ("StudyUID", "1.2.276.1.9"), ("AccessionNo", "A1001"));
+        }
+        tree = connector.GetStudyTree("A1001");
+        Assert.Equal(data.Studies[0], tree.Patients.Single().Studies.Single().Study);
+        Assert.Equal(9, tree.Patients[0].Studies[0].Series.Sum(s => s.Instances.Count));
+
         foreach (var accessionNo in new[] { "X9", " " })
         {
             var none = connector.GetStudyData(accessionNo);

@@ -389,7 +389,7 @@ public void ImportDatabase( Database db, Func<Type, bool> filter = null )
                     using ( var import = new DataImport( db, mode, sqlSource, filter ) )
                     {
                         // mixin the tableschema import in the normal import
-                        importclass = Environment.NewLine + import.GenerateClass( sqlSource, className, persistable, Modes.Table );
+                        importclass = Environment.NewLine + import.GenerateClass( sqlSource, className, persistable, mode == Modes.SQL ? Modes.SQLStructure : Modes.Table );
 
                         // Every line of the class is indented one tab so it sits inside the
                         // namespace block.
@@ -546,7 +546,7 @@ if ( filter( typeof( __classname__ ) ) )
         StringBuilder loadCode = new StringBuilder();
         if ( persistable )
         {
-            loadCode.AppendLine( $"\tpublic {className}( Workspace ws ) {{}} : this (ws ) {{}}" );
+            loadCode.AppendLine( $"\tpublic {className}( Workspace ws ) {{}}" );
             loadCode.AppendLine( $"\tpublic {className}( Workspace ws, DataImport import ) : this( ws ){Environment.NewLine}\t{{" );
         }
         else
@@ -556,8 +556,8 @@ if ( filter( typeof( __classname__ ) ) )
         }
         DataTable schema = GetFields();
         StringBuilder selectCode = new StringBuilder();
-        // A column rejected by the filter is left out of the SELECT list, so the index counts only
-        // kept columns and matches their positions in SQLSelect.
+        // A column rejected by the filter is left out of the SELECT list; the loader reads each kept
+        // column by name, so it fits both SQLSelect and the select * that ImportDatabase runs.
         int effectiveFieldIndex = 0;
         foreach ( DataRow dropme in schema.Rows )
         {
@@ -613,7 +613,7 @@ if ( filter( typeof( __classname__ ) ) )
         if ( typename.EndsWith( ArraySuffix ) )
             typename = typename.Substring( 0, typename.Length - ArraySuffix.Length ) + "s";
         defCode.Append( $"\tpublic {typestr} {colname} {{ get; set; }}\n" );
-        loadCode.Append( $"\t\t{colname} = import.Get{typename}({effectiveIndex});\n" );
+        loadCode.Append( $"\t\t{colname} = import.Get{typename}(import.Reader.GetOrdinal(\"{row[ "ColumnName" ]}\"));\n" );
         return true;
     }
 

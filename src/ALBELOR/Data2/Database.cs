@@ -334,12 +334,12 @@ namespace ALBELOR.Data2
 			if(dt < ParameterHelper.MinDateTime) dt = ParameterHelper.MinDateTime;
 			// ISO form with a literal T and milliseconds, e.g. 2020-03-05 14:07:09.123 becomes
 			// N'2020-03-05T14:07:09.123'.
-			return string.Format("N'{0:yyyy-MM-dd\\THH:mm:ss.fff}'",dt);
+			return string.Format(System.Globalization.CultureInfo.InvariantCulture, "N'{0:yyyy-MM-dd\\THH:mm:ss.fff}'",dt);
 		}
 
 		public virtual string SQLDateShort(DateTime dt) {
 			if(dt < ParameterHelper.MinDateTime) dt = ParameterHelper.MinDateTime;
-			return string.Format("N'{0:yyyy-MM-dd}'", dt);
+			return string.Format(System.Globalization.CultureInfo.InvariantCulture, "N'{0:yyyy-MM-dd}'", dt);
 		}
 
 		public virtual string SQLString(string s)

@@ -192,8 +192,8 @@ namespace PACS.Connector
 
             sqlStudyFilter = $"where StudyUID in ({string.Join(", ", studyUIDs.Select(p => Database.SQLString(p)))})";
 
-            var series = ReadSeries(sqlStudyFilter).ToArray();
-            var instances = ReadInstances(sqlStudyFilter).ToArray();
+            var series = studyUIDs.Length == 0 ? [] : ReadSeries(sqlStudyFilter).ToArray();
+            var instances = studyUIDs.Length == 0 ? [] : ReadInstances(sqlStudyFilter).ToArray();
 
             return new PatientResult(patients, studies, series, instances);
         }
@@ -211,9 +211,9 @@ namespace PACS.Connector
                 return new PatientResultTree([]);
             }
 
-            var instanceLookup = result.Instances.GroupBy(i => i.SeriesUID).ToDictionary(g => g.Key, g => g.ToList());
+            var instanceLookup = result.Instances.Where(i => i.SeriesUID != null).GroupBy(i => i.SeriesUID).ToDictionary(g => g.Key, g => g.ToList());
             var seriesLookup = result.Series.GroupBy(s => s.StudyUID).ToDictionary(g => g.Key, g => g.ToList());
-            var studyLookup = result.Studies.GroupBy(s => s.PatID).ToDictionary(g => g.Key, g => g.ToList());
+            var studyLookup = result.Studies.Where(s => s.PatID != null).GroupBy(s => s.PatID).ToDictionary(g => g.Key, g => g.ToList());
 
             var nodes = new List<PatientNode>();
 
