@@ -559,9 +559,9 @@ if ( filter( typeof( __classname__ ) ) )
         // A column rejected by the filter is left out of the SELECT list; the loader reads each kept
         // column by name, so it fits both SQLSelect and the select * that ImportDatabase runs.
         int effectiveFieldIndex = 0;
-        foreach ( DataRow dropme in schema.Rows )
+        foreach ( DataRow row in schema.Rows )
         {
-            if ( GenerateFieldForRow( sqlSource, className, code, loadCode, selectCode, dropme, effectiveFieldIndex ) )
+            if ( GenerateFieldForRow( sqlSource, className, code, loadCode, selectCode, row, effectiveFieldIndex ) )
                 effectiveFieldIndex++;
         }
 

@@ -33,7 +33,7 @@ public class DataSourceName
         return dsn.Contains( "=" );
     }
 
-    static string _DataDictPrefix = "|DataDirectory|".ToLower();
+    static string _DataDirectoryPrefix = "|DataDirectory|".ToLower();
 
     /// <summary>Creates a DataSourceName from a dsn string</summary>
     public DataSourceName( string dsn )
@@ -101,8 +101,8 @@ public class DataSourceName
             string path = this[ "Data Source" ];
             // A leading |DataDirectory| is removed in any case. A missing Data Source makes path
             // null and throws here.
-            if ( path.ToLower().StartsWith( _DataDictPrefix ) )
-                path = path.Substring( _DataDictPrefix.Length );
+            if ( path.ToLower().StartsWith( _DataDirectoryPrefix ) )
+                path = path.Substring( _DataDirectoryPrefix.Length );
             return path;
         }
     }
