@@ -146,7 +146,7 @@ public class DataImport : IDisposable
     {
         return !_Reader.IsDBNull( idx )
             ? _Reader.GetInt32( idx )
-            : (int)0;
+            : 0;
     }
 
     public uint GetUInt32( string field )

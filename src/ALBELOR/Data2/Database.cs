@@ -78,7 +78,7 @@ namespace ALBELOR.Data2
 					_ConnectionList.Add( conn );
 
 				} else {
-					conn = (IDbConnection)_ConnectionPool.Dequeue();
+					conn = _ConnectionPool.Dequeue();
 					// A pooled connection may have been closed since it was released; it is
 					// reopened before reuse.
 					if (conn.State != ConnectionState.Open) conn.Open();
@@ -186,11 +186,10 @@ namespace ALBELOR.Data2
 			}
 
 			var exists = System.IO.File.Exists( path );
-			Database db;
 			// Existence is checked before FromPathOrDSN runs, because opening may itself create
 			// the file; Create only runs for a file that was not there. FromPathOrDSN must be
 			// assigned beforehand or this throws.
-			db = FromPathOrDSN(pathOrDsn);
+			Database db = FromPathOrDSN(pathOrDsn);
 
 			if(!exists) db.Create( );
 
@@ -263,7 +262,6 @@ namespace ALBELOR.Data2
 				if (e is System.Security.SecurityException) throw;
 				throw new DatabaseException(this.GetType().ToString() + ".ExecCommand error: " + Environment.NewLine +
 						cmd.CommandText + Environment.NewLine + e.Message);
-			}finally {
 			} }
 		}
 
@@ -449,10 +447,9 @@ namespace ALBELOR.Data2
 		{
 			if (DoLog) Log("getprop " + name + " lval:" + getlval);
 			string propname = (getlval ? "longvalue" : "value");
-			object val = null;
 			// The property name is inlined as a quoted literal; a null name looks up the empty
 			// name.
-			val = this.ExecSQLScalar("select " + SQLName(propname) + " from " + SQLName(ALBELORPropTab) + " where " + SQLName("name")  + "=" + SQLString(name ?? string.Empty), trans);
+			object val = this.ExecSQLScalar("select " + SQLName(propname) + " from " + SQLName(ALBELORPropTab) + " where " + SQLName("name")  + "=" + SQLString(name ?? string.Empty), trans);
 
 			if( val != null && val != DBNull.Value) return (string) val;
 
