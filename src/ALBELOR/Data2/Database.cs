@@ -465,8 +465,8 @@ namespace ALBELOR.Data2
 			string sql = "insert into " + SQLName(ALBELORPropTab) + " ( " + SQLName("name") +
 				", " + SQLName("value") + ", " + SQLName("longvalue") + " ) values ( " + SQLString(name ?? string.Empty) + ", " + p1 + ", " + p2 + " )";
 			var command = this.GetCommand(sql,trans);
-			var param = this.GetParameter(0, "string", true );
-			var lparam = this.GetParameter(1, "text", true);
+			var param = this.GetParameter(0, FieldType.String, true );
+			var lparam = this.GetParameter(1, FieldType.Text, true);
 			command.Parameters.Add( param );
 			command.Parameters.Add( lparam );
 			param.Value = sval;

@@ -115,7 +115,7 @@ public class SqlDatabase : Database {
             case FieldType.Byte:
                 st = SqlDbType.TinyInt;
                 break;
-            case "guid":
+            case FieldType.Guid:
                 st = SqlDbType.UniqueIdentifier;
                 break;
             default:

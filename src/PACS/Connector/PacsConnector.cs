@@ -427,7 +427,7 @@ namespace PACS.Connector
 
             for (int i = 0; i < normalizedAccessionNos.Count; i++)
             {
-                var param = Database.GetParameter(i, "string", true);
+                var param = Database.GetParameter(i, FieldType.String, true);
                 param.Value = normalizedAccessionNos[i];
                 accessionParameterList[i] = param;
             }
@@ -435,7 +435,7 @@ namespace PACS.Connector
             // Parameter für ModalityType (param{n})
             var modalityParam = Database.GetParameter(
                     normalizedAccessionNos.Count,
-                    "string",
+                    FieldType.String,
                     true);
             modalityParam.Value = (modalityType ?? string.Empty).Trim();
             accessionParameterList[normalizedAccessionNos.Count] = modalityParam;
