@@ -32,9 +32,7 @@ namespace PACS.Connector
             using var reader = new DataImport(Database, DataImport.Modes.SQL,
                     "SELECT [AppendDate], [PatID], [PatName], [PatNameF], [PatNameG], [PatNameM], [PatNameP], [PatNameS], " +
                     "[PatBdt], [PatSex], [PatComments] " +
-                    "FROM [patients]" + sqlWhere,
-                    null,
-                    Array.Empty<System.Data.IDbDataParameter>());
+                    "FROM [patients]" + sqlWhere);
             while (reader.Read())
                 yield return new Patient(reader);
         }
@@ -50,9 +48,7 @@ namespace PACS.Connector
                     "[RefPhysNameG], [RefPhysNameM], [RefPhysNameP], [RefPhysNameS], [ReqPhysName], [ReqPhysNameF], [ReqPhysNameG], " +
                     "[ReqPhysNameM], [ReqPhysNameP], [ReqPhysNameS], [StudyDescr], [AdmitDiag], [PatAge], [PatSize], [PatWeight], " +
                     "[PatHistory], [SLMStatus], [SLMTimeStamp], [SLMText], [SLMSource], [SLMLastStatus], [SLMTaskUID] " +
-                    "FROM [studies]" + sqlWhere,
-                    null,
-                    Array.Empty<System.Data.IDbDataParameter>());
+                    "FROM [studies]" + sqlWhere);
             while (reader.Read())
                 yield return new Study(reader);
         }
@@ -65,9 +61,7 @@ namespace PACS.Connector
             using var reader = new DataImport(Database, DataImport.Modes.SQL,
                     "SELECT [AppendDate], [PatID], [StudyUID], [SeriesUID], [SeriesNo], [SeriesDt], [SeriesTime], " +
                     "[ModalityType], [BodyPart], [SeriesDescr], [ReqProcID], [SchedProcStepID], [KeyDocuments] " +
-                    "FROM [series]" + sqlWhere,
-                    null,
-                    Array.Empty<System.Data.IDbDataParameter>());
+                    "FROM [series]" + sqlWhere);
             while (reader.Read())
                 yield return new Series(reader);
         }
@@ -82,9 +76,7 @@ namespace PACS.Connector
                     "[TransferSyntaxUID], [ImplementationClassUID], [SOPClassUID], [ImgNo], [ImgType], [ImgComments], " +
                     "[PhotoInterpr], [Planes], [PlanarConfig], [Rows], [Cols], [BitsAllocated], [BitsStored], [HighBit], [PixelRep], " +
                     "[NumOfFrames], [LRows], [LCols] " +
-                    "FROM [instances]" + sqlWhere,
-                    null,
-                    Array.Empty<System.Data.IDbDataParameter>());
+                    "FROM [instances]" + sqlWhere);
             while (reader.Read())
                 yield return new Instance(reader);
         }
@@ -177,7 +169,6 @@ namespace PACS.Connector
             var patIDs = studies
                     .Select(s => (s.PatID ?? "").Trim())
                     .Where(p => p.Length > 0)
-                    .OfType<string>()
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToArray();
 
@@ -186,7 +177,6 @@ namespace PACS.Connector
             var studyUIDs = studies
                     .Select(s => (s.StudyUID ?? "").Trim())
                     .Where(p => p.Length > 0)
-                    .OfType<string>()
                     .Distinct()
                     .ToArray();
 
@@ -541,7 +531,6 @@ namespace PACS.Connector
 
             foreach (var study in ReadStudies(sqlWhereStudies))
             {
-                var sw = System.Diagnostics.Stopwatch.GetTimestamp();
                 int count_instances = 0;
 
                 if (string.IsNullOrWhiteSpace(study.StudyUID) != true)
@@ -573,8 +562,6 @@ namespace PACS.Connector
                     counts.TryGetValue(study.AccessionNo, out existing);
 
                     counts[study.AccessionNo] = count_instances + existing;
-
-                    var elapsed = System.Diagnostics.Stopwatch.GetElapsedTime(sw);
                 }
             }
 

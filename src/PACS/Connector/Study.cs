@@ -11,7 +11,7 @@ namespace PACS.Connector
         /// The column order here is the read order the importing constructor depends on; any change
         /// must be mirrored index for index there.
         /// </summary>
-        public const string SQLSelect = $"SELECT [AppendDate], [LastAccess], [LastUpdate], [SizeUncoded], [SizeCoded], [PatID], [StudyUID], [StudyDir], [StudyID], [StdDate], [StdTime], [AccessionNo], [ModsInStudy], [AEsInStudy], [RefPhysName], [RefPhysNameF], [RefPhysNameG], [RefPhysNameM], [RefPhysNameP], [RefPhysNameS], [ReqPhysName], [ReqPhysNameF], [ReqPhysNameG], [ReqPhysNameM], [ReqPhysNameP], [ReqPhysNameS], [StudyDescr], [AdmitDiag], [PatAge], [PatSize], [PatWeight], [PatHistory], [SLMStatus], [SLMTimeStamp], [SLMText], [SLMSource], [SLMLastStatus], [SLMTaskUID] FROM [studies]";
+        public const string SQLSelect = "SELECT [AppendDate], [LastAccess], [LastUpdate], [SizeUncoded], [SizeCoded], [PatID], [StudyUID], [StudyDir], [StudyID], [StdDate], [StdTime], [AccessionNo], [ModsInStudy], [AEsInStudy], [RefPhysName], [RefPhysNameF], [RefPhysNameG], [RefPhysNameM], [RefPhysNameP], [RefPhysNameS], [ReqPhysName], [ReqPhysNameF], [ReqPhysNameG], [ReqPhysNameM], [ReqPhysNameP], [ReqPhysNameS], [StudyDescr], [AdmitDiag], [PatAge], [PatSize], [PatWeight], [PatHistory], [SLMStatus], [SLMTimeStamp], [SLMText], [SLMSource], [SLMLastStatus], [SLMTaskUID] FROM [studies]";
 
         public DateTime AppendDate { get; set; }
         public DateTime LastAccess { get; set; }
