@@ -412,7 +412,7 @@ namespace PACS.Connector
             if (normalizedAccessionNos.Count == 0)
                 return counts;
 
-            // Parameterisierte Liste der Akzessionsnummern (param0, param1, …)
+            // Parameterisierte Liste der Akzessionsnummern (p0, p1, …)
             var accessionParameterList = new System.Data.IDbDataParameter[normalizedAccessionNos.Count + 1];
 
             for (int i = 0; i < normalizedAccessionNos.Count; i++)
@@ -422,7 +422,7 @@ namespace PACS.Connector
                 accessionParameterList[i] = param;
             }
 
-            // Parameter für ModalityType (param{n})
+            // Parameter für ModalityType (p{n})
             var modalityParam = Database.GetParameter(
                     normalizedAccessionNos.Count,
                     FieldType.String,
@@ -430,12 +430,12 @@ namespace PACS.Connector
             modalityParam.Value = (modalityType ?? string.Empty).Trim();
             accessionParameterList[normalizedAccessionNos.Count] = modalityParam;
 
-            // "@param0, @param1, …"
+            // "@p0, @p1, …"
             var paramNames = string.Join(", ",
                     Enumerable.Range(0, normalizedAccessionNos.Count)
                               .Select(i => Database.ParamNameSQL(i)));
 
-            // Parametername des ModalityType, z.B. "@param{n}"
+            // Parametername des ModalityType, z.B. "@p{n}"
             var modalityParamName = Database.ParamNameSQL(normalizedAccessionNos.Count);
 
             // Eine große OUTER JOIN Kette (studies -> series -> instances) inkl. ModalityType-Filter
