@@ -42,7 +42,7 @@ public class ParameterHelper {
     /// <summary>
     /// Limits the unsupported-type warning to the first 10 calls so the trace isn't flooded.
     /// </summary>
-    static int objectnullwarning = 10;
+    static int objectwritewarnings = 10;
 
     public static void SetObject( IDataParameter par, object val ) {
         if ( val == null ) {
@@ -53,8 +53,8 @@ public class ParameterHelper {
             par.Value = val;
         } else {
             par.Value = DBNull.Value;
-            if ( objectnullwarning > 0 ) {
-                --objectnullwarning;
+            if ( objectwritewarnings > 0 ) {
+                --objectwritewarnings;
                 Trace.WriteLine( "warning: object write not implemented for " + val );
             }
         }
