@@ -558,11 +558,9 @@ if ( filter( typeof( __classname__ ) ) )
         StringBuilder selectCode = new StringBuilder();
         // A column rejected by the filter is left out of the SELECT list; the loader reads each kept
         // column by name, so it fits both SQLSelect and the select * that ImportDatabase runs.
-        int effectiveFieldIndex = 0;
         foreach ( DataRow row in schema.Rows )
         {
-            if ( GenerateFieldForRow( sqlSource, className, code, loadCode, selectCode, row, effectiveFieldIndex ) )
-                effectiveFieldIndex++;
+            GenerateFieldForRow( sqlSource, className, code, loadCode, selectCode, row );
         }
 
         loadCode.AppendLine( "\t}" );
@@ -581,7 +579,7 @@ if ( filter( typeof( __classname__ ) ) )
         return code.ToString();
     }
 
-    bool GenerateFieldForRow( string sqlSource, string className, StringBuilder defCode, StringBuilder loadCode, StringBuilder selectCode, DataRow row, int effectiveIndex )
+    bool GenerateFieldForRow( string sqlSource, string className, StringBuilder defCode, StringBuilder loadCode, StringBuilder selectCode, DataRow row )
     {
         string colname = ( string )row[ "ColumnName" ];
         if ( !_Filter( sqlSource, colname ) )
